@@ -134,9 +134,8 @@ namespace CEActRouting
                     // Map colliding document types by name
                     for (int iType = 0; iType < newAct.AssignedDocumentTypeIds.Count; iType++)
                     {
-                        // First throws if an assigned id is not among the target's document types,
-                        // so the null check after it never applies.
-                        var docTypeName = includedDocumentTypes.First(p => p.Id == newAct.AssignedDocumentTypeIds[iType])?.Name;
+                        // An assigned id that is not among the target's document types gives no name.
+                        var docTypeName = includedDocumentTypes.FirstOrDefault(p => p.Id == newAct.AssignedDocumentTypeIds[iType])?.Name;
                         var docType = docProcess.CurrentDocumentTypes.FirstOrDefault(p => p.Name.Equals(docTypeName, StringComparison.InvariantCultureIgnoreCase));
 
                         // Ids with no type of the same name in the process are kept; those types
@@ -153,8 +152,7 @@ namespace CEActRouting
 
             foreach (var type in settings.Workflow.DocumentTypesInFlow)
             {
-                // Unlike the check above, this name match is case sensitive.
-                if (!docProcess.CurrentDocumentTypes.Any(p => p.Name.Equals(type.Name)))
+                if (!docProcess.CurrentDocumentTypes.Any(p => p.Name.Equals(type.Name, StringComparison.InvariantCultureIgnoreCase)))
                     docProcess.CurrentDocumentTypes.Add(type);
             }
             docProcess.IncludedWorkflowIds.Add(settings.WorkflowId);

@@ -86,8 +86,8 @@ namespace CEActRouting.Settings
         {
             var results = new List<ValidateResult>();
 
-            // projectIds holds the Id of every loaded project plus the loaded configuration id,
-            // but the count is of ProjectId, so a ProjectId that occurs once in it passes.
+            // projectIds holds the ProjectId of every loaded project plus the loaded configuration
+            // id, so a ProjectId shared with either occurs more than once.
             if (projectIds.Count(p => p == ProjectId) > 1)
             {
                 results.Add(new ValidateResult("Project requires a unique Id, please open the projects configuration and generate a new one"));

@@ -115,7 +115,7 @@ namespace CEActRouting.Settings
         public static List<ValidateResult> ValidateAllItems()
         {
             List<ValidateResult> results = new List<ValidateResult>();
-            List<Guid> projectIds = Projects.Select(p => p.Id).ToList();
+            List<Guid> projectIds = Projects.Select(p => p.ProjectId).ToList();
             // The loaded configuration id joins the list, so that a project's check can take it
             // into account.
             projectIds.Add(Global.LoadedConfigId);

@@ -129,5 +129,28 @@ namespace CEActRouting.Tests
             Assert.Equal(scan.Id, process.NextActivityId);
             Assert.Null(process.StoredSelectedWorkflow);
         }
+
+        [Fact]
+        public void ProjectIdsAreValidatedAndDocumentTypesMergeIgnoringCase()
+        {
+            var clash = new Project { Name = "Clash", ProjectId = Global.LoadedConfigId };
+            ProjectsCollection.Projects.Add(clash);
+            var result = Assert.Single(ProjectsCollection.ValidateAllItems());
+            Assert.StartsWith("Project requires a unique Id, ", result.Message);
+            Assert.Equal(("Clash", ValidateResult.ObjectTypes.Projects), (result.ObjectName, result.ObjectType));
+            clash.ProjectId = Guid.NewGuid();
+            ProjectsCollection.Projects.Add(new Project { Name = "Other", ProjectId = Guid.NewGuid() });
+            Assert.Empty(ProjectsCollection.ValidateAllItems());
+
+            var upper = Type("INVOICE");
+            var unknownId = Guid.NewGuid();
+            var sort = Activity("Sort", ActivityTypes.Other, new[] { upper });
+            sort.AssignedDocumentTypeIds.Add(unknownId);
+            var target = Workflow<WorkflowBase>("Upper", new[] { upper }, sort);
+            Workflows.Add(target);
+            Route(new RoutingSettings { WorkflowId = target.Id, ActivityId = sort.Id });
+            Assert.Equal(new[] { invoice }, process.CurrentDocumentTypes);
+            Assert.Equal(new[] { invoice.Id, unknownId }, ((ActivityContainerBase)process.StoredSelectedWorkflow.Activities[2]).AssignedDocumentTypeIds);
+        }
     }
 }
