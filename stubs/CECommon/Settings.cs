@@ -35,12 +35,9 @@ namespace CECommon.Settings
 
         public XmlElement SaveBaseToXml(XmlDocument xml, XmlElement xmlMain)
         {
-            foreach (var (name, value) in new[] { ("Id", Id.ToString()), ("Name", Name), ("IsDefault", IsDefault.ToString()) })
-            {
-                var xn = xml.CreateElement(name);
-                xn.InnerText = value;
-                xmlMain.AppendChild(xn);
-            }
+            SettingsLoader.SaveString(xml, xmlMain, "Id", Id.ToString());
+            SettingsLoader.SaveString(xml, xmlMain, "Name", Name);
+            SettingsLoader.SaveString(xml, xmlMain, "IsDefault", IsDefault.ToString());
             return xmlMain;
         }
 
@@ -54,6 +51,15 @@ namespace CECommon.Settings
 
     public static class SettingsLoader
     {
+        // The writing counterpart of LoadString, for the stand-in's own SaveToXml methods.
+        internal static XmlElement SaveString(XmlDocument xml, XmlNode xnParent, string name, string text)
+        {
+            var xn = xml.CreateElement(name);
+            xn.InnerText = text ?? "";
+            xnParent.AppendChild(xn);
+            return xn;
+        }
+
         public static string LoadString(XmlNode xnMain, string name, bool optional)
         {
             var xn = xnMain.SelectSingleNode(name);

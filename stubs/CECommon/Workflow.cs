@@ -56,22 +56,22 @@ namespace CECommon.Settings
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             var xnMain = xml.CreateElement(GetType().FullName);
-            Append(xml, xnMain, "Id", Id.ToString());
-            Append(xml, xnMain, "Name", Name);
+            SettingsLoader.SaveString(xml, xnMain, "Id", Id.ToString());
+            SettingsLoader.SaveString(xml, xnMain, "Name", Name);
             foreach (var type in DocumentTypesInFlow)
             {
-                var xnType = Append(xml, xnMain, "DocumentType", null);
-                Append(xml, xnType, "Id", type.Id.ToString());
-                Append(xml, xnType, "Name", type.Name);
+                var xnType = SettingsLoader.SaveString(xml, xnMain, "DocumentType", null);
+                SettingsLoader.SaveString(xml, xnType, "Id", type.Id.ToString());
+                SettingsLoader.SaveString(xml, xnType, "Name", type.Name);
             }
             foreach (ActivityContainerBase activity in Activities)
             {
-                var xnActivity = Append(xml, xnMain, "Activity", null);
-                Append(xml, xnActivity, "Id", activity.Id.ToString());
-                Append(xml, xnActivity, "Name", activity.Name);
-                Append(xml, xnActivity, "ActivityType", activity.ActivityType.ToString());
-                activity.AssignedDocumentTypeIds.ForEach(p => Append(xml, xnActivity, "DocumentTypeId", p.ToString()));
-                activity.EndPointIds.ForEach(p => Append(xml, xnActivity, "EndPointId", p.ToString()));
+                var xnActivity = SettingsLoader.SaveString(xml, xnMain, "Activity", null);
+                SettingsLoader.SaveString(xml, xnActivity, "Id", activity.Id.ToString());
+                SettingsLoader.SaveString(xml, xnActivity, "Name", activity.Name);
+                SettingsLoader.SaveString(xml, xnActivity, "ActivityType", activity.ActivityType.ToString());
+                activity.AssignedDocumentTypeIds.ForEach(p => SettingsLoader.SaveString(xml, xnActivity, "DocumentTypeId", p.ToString()));
+                activity.EndPointIds.ForEach(p => SettingsLoader.SaveString(xml, xnActivity, "EndPointId", p.ToString()));
             }
             return xnMain;
         }
@@ -94,14 +94,6 @@ namespace CECommon.Settings
                 EndPointIds = p.SelectNodes("EndPointId").Cast<XmlNode>().Select(n => Guid.Parse(n.InnerText)).ToList()
             }).ToList();
             return this;
-        }
-
-        private static XmlElement Append(XmlDocument xml, XmlNode xnParent, string name, string text)
-        {
-            var xn = xml.CreateElement(name);
-            xn.InnerText = text ?? "";
-            xnParent.AppendChild(xn);
-            return xn;
         }
     }
 }
