@@ -136,12 +136,11 @@ namespace CECommon.Settings
 
         public static Guid SaveSettings<T>(ISettingsObject item, bool bSaveAsNew, IList itemsList) where T : ISettingsObject
         {
-            var index = itemsList.Cast<ISettingsObject>().ToList().FindIndex(p => p.Id == item.Id);
             if (bSaveAsNew)
             {
                 item.Id = Guid.NewGuid();
-                index = -1;
             }
+            var index = itemsList.Cast<ISettingsObject>().ToList().FindIndex(p => p.Id == item.Id);
             if (index < 0)
             {
                 itemsList.Add((T)item);
