@@ -141,10 +141,11 @@ namespace CEActRouting.Settings
             ActivityId = SettingsLoader.LoadGuid(xnMain, "ActivityId", optional);
             StopExecution = SettingsLoader.LoadBoolean(xnMain, "StopExecution", optional);
             OcrResultMigrations.Clear();
-            // Empty entries are dropped, so an empty string yields an empty list. Each remaining
-            // entry needs a '|' so that index 1 exists.
-            foreach (var i in SettingsLoader.LoadString(xnMain, "OcrResultMigrations", optional).Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries))
-                OcrResultMigrations.Add(new KeyValuePair<string, string>(i.Split('|')[0], i.Split('|')[1]));
+            // Read as key, value and the empty part between two pairs, so an empty key or value
+            // keeps its place and an empty string yields an empty list.
+            var migrations = SettingsLoader.LoadString(xnMain, "OcrResultMigrations", optional).Split('|');
+            for (int i = 0; i + 1 < migrations.Length; i += 3)
+                OcrResultMigrations.Add(new KeyValuePair<string, string>(migrations[i], migrations[i + 1]));
 
             return this;
         }

@@ -22,6 +22,7 @@ namespace CEActRouting.Tests
             var projectId = Guid.NewGuid();
             var settings = new RoutingSettings { Id = Guid.NewGuid(), Name = "To review", TargetProjectId = projectId, WorkflowId = workflow.Id, ActivityId = workflow.Activities[0].Id, StopExecution = true };
             settings.OcrResultMigrations.Add(new KeyValuePair<string, string>("Fast", "Accurate"));
+            settings.OcrResultMigrations.Add(new KeyValuePair<string, string>("Old", ""));
             settings.OcrResultMigrations.Add(new KeyValuePair<string, string>("Draft", "Fast"));
 
             var loaded = (RoutingSettings)new RoutingSettings().LoadFromXml(settings.SaveToXml(new XmlDocument()), false);
