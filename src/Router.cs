@@ -71,43 +71,6 @@ namespace CEActRouting
                 return;
             }
 
-            // Result-migration: remap ProfileId on all OCR results in export documents
-            // so that downstream activities using a different profile can find their results.
-            foreach (var kvp in settings.OcrResultMigrations)
-            {
-                // A profile mapped to itself, compared without case, needs no remapping.
-                if (kvp.Key.Equals(kvp.Value, StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-                // Throws if no handler is attached to GetRecognitionSettings.
-                var sourceProfile = GetRecognitionSettings(kvp.Key);
-                var targetProfile = GetRecognitionSettings(kvp.Value);
-                if (sourceProfile == null)
-                {
-                    throw new Exception($"Result migration profile {kvp.Key} does not exist");
-                }
-                if (targetProfile == null)
-                {
-                    throw new Exception($"Result migration profile {kvp.Value} does not exist");
-                }
-                foreach (var doc in docProcess.AllExportDocumentsAll)
-                {
-                    foreach (var media in doc.Media)
-                    {
-                        foreach (var ocr in media.OcrResults)
-                        {
-                            // Only results from the source profile move; a result already under
-                            // the target profile stays as it is.
-                            if (ocr.ProfileId == sourceProfile.Id)
-                            {
-                                ocr.ProfileId = targetProfile.Id;
-                            }
-                        }
-                    }
-                }
-            }
-
             var includedDocumentTypes = settings.Workflow.DocumentTypesInFlow;
 
             // Verify target workflow contains necessary document types
@@ -147,6 +110,44 @@ namespace CEActRouting
                     }
 
                     wf.Activities.Add(newAct);
+                }
+            }
+
+            // Result-migration: remap ProfileId on all OCR results in export documents
+            // so that downstream activities using a different profile can find their results. It
+            // runs after the checks above, so a route that fails there leaves the results as they were.
+            foreach (var kvp in settings.OcrResultMigrations)
+            {
+                // A profile mapped to itself, compared without case, needs no remapping.
+                if (kvp.Key.Equals(kvp.Value, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+                // Throws if no handler is attached to GetRecognitionSettings.
+                var sourceProfile = GetRecognitionSettings(kvp.Key);
+                var targetProfile = GetRecognitionSettings(kvp.Value);
+                if (sourceProfile == null)
+                {
+                    throw new Exception($"Result migration profile {kvp.Key} does not exist");
+                }
+                if (targetProfile == null)
+                {
+                    throw new Exception($"Result migration profile {kvp.Value} does not exist");
+                }
+                foreach (var doc in docProcess.AllExportDocumentsAll)
+                {
+                    foreach (var media in doc.Media)
+                    {
+                        foreach (var ocr in media.OcrResults)
+                        {
+                            // Only results from the source profile move; a result already under
+                            // the target profile stays as it is.
+                            if (ocr.ProfileId == sourceProfile.Id)
+                            {
+                                ocr.ProfileId = targetProfile.Id;
+                            }
+                        }
+                    }
                 }
             }
 
