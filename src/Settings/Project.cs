@@ -41,7 +41,7 @@ namespace CEActRouting.Settings
             XmlElement xnMain = xml.CreateElement(GetType().FullName);
             XmlElement xn;
 
-            #region Itmethod
+            #region Itemmethod
             xn = xml.CreateElement("Id");
             xn.InnerText = Id.ToString();
             xnMain.AppendChild(xn);
