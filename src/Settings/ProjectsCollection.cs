@@ -10,7 +10,6 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CECommon.Settings;
-using static CEActRouting.Settings.ProjectsCollection;
 
 namespace CEActRouting.Settings
 {
@@ -95,7 +94,7 @@ namespace CEActRouting.Settings
                                     // The node is loaded once to read its Id and again to fill the
                                     // object that is stored.
                                     if (!items.Any(p => p.Id.Equals(settings.LoadFromXml(xnProfile, optional).Id)))
-                                        items.Add((Project)(settings.LoadFromXml(xnProfile, optional)));
+                                        items.Add((Project)settings.LoadFromXml(xnProfile, optional));
                                 }
                             }
                         }
@@ -124,7 +123,7 @@ namespace CEActRouting.Settings
                 foreach (var result in item.Validate(projectIds))
                 {
                     result.ObjectId = item.Id;
-                    result.ObjectTypeString = item.GetType().Name.ToString();
+                    result.ObjectTypeString = item.GetType().Name;
                     result.ObjectName = item.Name;
                     result.ObjectType = ValidateResult.ObjectTypes.Projects;
                     results.Add(result);
@@ -151,9 +150,7 @@ namespace CEActRouting.Settings
                 return;
             }
 
-            List<Project> list = null;
-
-            list = Projects;
+            List<Project> list = Projects;
 
             Guid oldId = item.Id;
             // Always gets a new id; the old one is recorded so that later references can be mapped
@@ -195,9 +192,7 @@ namespace CEActRouting.Settings
                 return;
             }
 
-            List<Project> list = null;
-
-            list = Projects;
+            List<Project> list = Projects;
 
             Guid oldId = item.Id;
             item.Id = Guid.NewGuid();
@@ -257,7 +252,7 @@ namespace CEActRouting.Settings
 
             // First throws if no linked project has this ProjectId. A ProjectPath that is a
             // directory is used as the base, otherwise the folder of the file it names.
-            if (Directory.Exists((Projects.First(p => p.ProjectId == projectId).ProjectPath)))
+            if (Directory.Exists(Projects.First(p => p.ProjectId == projectId).ProjectPath))
             {
                 return Path.Combine(Projects.First(p => p.ProjectId == projectId).ProjectPath,  relativePath);
             }
