@@ -106,27 +106,27 @@ namespace CEActRouting.Settings
             XmlElement xmlMain = xml.CreateElement(GetType().FullName);
             xmlMain = SaveBaseToXml(xml, xmlMain);
 
-            var xmlWorkflow = xml.CreateElement("WorkflowId");
-            xmlWorkflow.InnerText = WorkflowId.ToString();
-            xmlMain.AppendChild(xmlWorkflow);
+            var xmlElement = xml.CreateElement("WorkflowId");
+            xmlElement.InnerText = WorkflowId.ToString();
+            xmlMain.AppendChild(xmlElement);
 
-            xmlWorkflow = xml.CreateElement("TargetProjectId");
-            xmlWorkflow.InnerText = TargetProjectId.ToString();
-            xmlMain.AppendChild(xmlWorkflow);
+            xmlElement = xml.CreateElement("TargetProjectId");
+            xmlElement.InnerText = TargetProjectId.ToString();
+            xmlMain.AppendChild(xmlElement);
 
-            xmlWorkflow = xml.CreateElement("ActivityId");
-            xmlWorkflow.InnerText = ActivityId.ToString();
-            xmlMain.AppendChild(xmlWorkflow);
+            xmlElement = xml.CreateElement("ActivityId");
+            xmlElement.InnerText = ActivityId.ToString();
+            xmlMain.AppendChild(xmlElement);
 
-            xmlWorkflow = xml.CreateElement("StopExecution");
-            xmlWorkflow.InnerText = StopExecution.ToString();
-            xmlMain.AppendChild(xmlWorkflow);
+            xmlElement = xml.CreateElement("StopExecution");
+            xmlElement.InnerText = StopExecution.ToString();
+            xmlMain.AppendChild(xmlElement);
 
-            xmlWorkflow = xml.CreateElement("OcrResultMigrations");
+            xmlElement = xml.CreateElement("OcrResultMigrations");
             // Each pair is written as key|value and pairs are joined with ||. For example,
             // [("A","B"),("C","D")] becomes "A|B||C|D", so keys and values must not contain '|'.
-            xmlWorkflow.InnerText = string.Join("||", OcrResultMigrations.Select(p => p.Key + '|' + p.Value));
-            xmlMain.AppendChild(xmlWorkflow);
+            xmlElement.InnerText = string.Join("||", OcrResultMigrations.Select(p => p.Key + '|' + p.Value));
+            xmlMain.AppendChild(xmlElement);
 
             return xmlMain;
         }
